@@ -54,7 +54,7 @@ namespace MDNSServices {
                         return null;
                     }
 
-                    byte[] value = Encoding.UTF8.GetBytes(item.Value);
+                    byte[] value = Encoding.UTF8.GetBytes(item.Value ?? "");
                     // Length covers key, '=' and value, e.g. key "ab" and value "xyz" give 6.
                     int len = key.Length + (value == null ? 0 : value.Length) + 1;
 
@@ -325,8 +325,7 @@ namespace MDNSServices {
             // until published again.
             if (port != this.port) {
 
-                this.port = port;
-                Init(name, type, dataContent, this.port);
+                Init(name, type, null, port);
             }
         }
 
