@@ -377,7 +377,7 @@ namespace MDNSServices {
         /// Returns null for interfaces that are not up, lack IPv4, or fail to report properties, so
         /// the caller simply skips them.
         /// </summary>
-        static IPv4InterfaceProperties GetIPv4PropFromInterface(NetworkInterface nic) {
+        internal static IPv4InterfaceProperties GetIPv4PropFromInterface(NetworkInterface nic) {
             if (nic == null) {
                 return null;
             }
