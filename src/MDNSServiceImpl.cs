@@ -120,6 +120,7 @@ namespace MDNSServices {
 
         /// <summary>
         /// Adds a new address in CompareTo order, or refreshes LastObserved of one already known.
+        /// The address list is replaced rather than changed, as ServiceList is.
         /// </summary>
         private void OnQueryReply(ServiceRef sdRef, ErrorCode errorCode, string fullName, int interfaceIndex, byte[] rdata) {
             MDNSServiceItem item;
@@ -144,7 +145,6 @@ namespace MDNSServices {
                 };
                 addresses.Sort();
                 item.Addresses = addresses;
-                ServiceList = new Dictionary<string, MDNSServiceItem>(ServiceList);
             }
 
             ChangedService?.Invoke(this, new MDNSServiceArgs(fullName, item));
