@@ -296,9 +296,9 @@ namespace MDNSServices {
                                     }
                                 }
 
-                                // Port and interface are passed as 0 and no TXT data yet; the
-                                // bytes are filled in below.
-                                MDNSServiceItem mDNSItem = new MDNSServiceItem(zconf.DisplayName + "." + serv.Key, hostArg, 0, 0, new byte[] { });
+                                // Interface is passed as 0 and no TXT data yet; the bytes are
+                                // filled in below.
+                                MDNSServiceItem mDNSItem = new MDNSServiceItem(zconf.DisplayName + "." + serv.Key, hostArg, serv.Value.Port, 0, new byte[] { });
 
                                 List<byte> txtRecord = new List<byte>();
 

@@ -35,6 +35,7 @@ namespace MDNSServices.Tests {
                 Assert.True(DiscoveryTests.WaitFor(() => resolver.GetServiceList().TryGetValue(fullName, out item)));
                 Assert.Null(log);
                 Assert.True(updated);
+                Assert.Equal(5001, item.Port);
                 Assert.Equal("\u0003a=1", Encoding.UTF8.GetString(item.TxtRecord));
                 Assert.NotEmpty(item.Addresses);
 
