@@ -60,9 +60,7 @@ namespace MDNSServices {
         }
 
         public int GetHashCode(MDNSServiceItemLocation a) {
-            // Hash is by reference while Equals is by address text, so equal items can hash
-            // differently.
-            return a.GetHashCode();
+            return a.IPAddress.ToString().GetHashCode();
         }
 
         static bool IsWireless(NetworkInterface nif) {

@@ -27,5 +27,10 @@ namespace MDNSServices.Tests {
 
             Assert.Equal(new[] { "127.0.0.1", "192.0.2.20", "198.51.100.7", "192.0.2.1" }, locations.Select(l => l.ToString()));
         }
+
+        [Fact]
+        public void AsComparerTakesItemsOfOneAddressAsOne() {
+            Assert.Single(new HashSet<MDNSServiceItemLocation>(new[] { Location("192.0.2.1"), Location("192.0.2.1") }, Location("127.0.0.1")));
+        }
     }
 }
