@@ -237,8 +237,8 @@ namespace MDNSServices {
         /// Publish this mDNSPublisher to the network.  If the call succeeds it will immediately start announcing the service.  
         /// </summary>
         public void Publish() {
-            // Calling Publish again replaces serviceRef without disposing the earlier
-            // registration.
+            // An earlier registration is released before the new one.
+            UnPublish();
             byte[] txtRecord = ToTxtRecord(dataContent);
 
             lock (lockObj) {
@@ -346,8 +346,10 @@ namespace MDNSServices {
         /// Delete all records.
         /// </summary>
         public void ClearRecords() {
-            // Does not update a published TXT record.
             dataContent.Clear();
+            if (IsPublished) {
+                UpdateTxtRecord();
+            }
         }
     }
 }

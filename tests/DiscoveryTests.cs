@@ -48,6 +48,8 @@ namespace MDNSServices.Tests {
 
                 publisher.SetRecord("a", "2");
                 Assert.True(WaitFor(() => events.Contains("changed \u0003a=2\u0005flag=")));
+                publisher.ClearRecords();
+                Assert.True(WaitFor(() => events.Contains("changed \0")));
 
                 publisher.UnPublish();
                 Assert.True(WaitFor(() => events.Contains("removed " + fullName)));
