@@ -138,6 +138,9 @@ namespace MDNSServices {
                                             processOut += line;
                                         }
 
+                                        p.WaitForExit();
+                                        p.Close();
+
                                         // When the helper reports an access denial, the loop falls
                                         // back to the system discovery service, starting it
                                         // through Connect if it was off, and then ends this
@@ -334,6 +337,13 @@ namespace MDNSServices {
                                     mergedList[mDNSItem.FullName] = mDNSItem;
                                 }
                                 else {
+                                    // A copy takes the helper's addresses, so the system discovery
+                                    // service's own item keeps only its own.
+                                    MDNSServiceItem existing = mergedList[mDNSItem.FullName];
+                                    mergedList[mDNSItem.FullName] = new MDNSServiceItem(existing.FullName, existing.HostName, existing.Port, existing.InterfaceIndex, existing.TxtRecord) {
+                                        Addresses = new List<MDNSServiceItemLocation>(existing.Addresses)
+                                    };
+
                                     foreach (MDNSServiceItemLocation address in mDNSItem.Addresses) {
                                         bool isInList = false;
 
