@@ -59,6 +59,8 @@ namespace MDNSServices {
 
 			    } catch {
 				    return ServiceStatus_t.NotInstalled;
+			    } finally {
+				    sc.Close();
 			    }
             }
         }
