@@ -169,10 +169,10 @@ namespace MDNSServices {
                                             zeroconfList = JsonConvert.DeserializeObject<List<ZeroConfItem>>(processOut);
                                         }
                                     }
-                                    catch (ThreadAbortException abortEx) {
+                                    catch (ThreadAbortException) {
                                         // Rethrown so the outer handler ends the loop instead of
                                         // the general handler below swallowing the abort.
-                                        throw abortEx;
+                                        throw;
                                     }
                                     catch (Exception e) {
                                         lock (LockObject) {
@@ -223,9 +223,7 @@ namespace MDNSServices {
         }
 
         private void OnLogEvent(String msg) {
-            if (LogEvent != null) {
-                LogEvent?.Invoke(msg);
-            }
+            LogEvent?.Invoke(msg);
         }
 
         /// <summary>
