@@ -6,7 +6,6 @@ using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
 using Apple.DNSSD;
-using ServiceRef = Apple.DNSSD.ServiceRef;
 
 namespace MDNSServices {
     /// <summary>
@@ -56,7 +55,7 @@ namespace MDNSServices {
 
                     byte[] value = Encoding.UTF8.GetBytes(item.Value ?? "");
                     // Length covers key, '=' and value, e.g. key "ab" and value "xyz" give 6.
-                    int len = key.Length + (value == null ? 0 : value.Length) + 1;
+                    int len = key.Length + value.Length + 1;
 
                     if (len > 254) {
                         return null;
