@@ -124,7 +124,7 @@ namespace MDNSServices {
                     wErrProcess.Close();
 				}
 			} catch (Exception ex) {
-                sError = ex.Message.ToString();
+                sError = ex.Message;
 			} finally {
 				wProcess.Close();
 			}
